@@ -1,11 +1,8 @@
-using Microsoft.Extensions.Options;
+using System.Text.Json.Serialization.Metadata;
 using Umbraco.Cms.Api.Common.OpenApi;
 using Umbraco.Cms.Core.Composing;
 using Umbraco.Cms.Core.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.OpenApi;
 using Bellenor.Umbraco.Qencode.Core;
-using Swashbuckle.AspNetCore.SwaggerGen;
 
 namespace Bellenor.Umbraco.Qencode.Core.Composers;
 
@@ -13,36 +10,34 @@ public class QencodeApiComposer : IComposer
 {
     public void Compose(IUmbracoBuilder builder)
     {
-        // Registers the schema id handler so Qencode model types get their own OpenAPI schema ids.
-        builder.Services.AddSingleton<ISchemaIdHandler, QencodeSchemaIdHandler>();
-        builder.Services.AddTransient<IConfigureOptions<SwaggerGenOptions>, QencodeSwaggerGenOptions>();
+        // The document name must match QencodeApiConstants.ApiName, which the controller also uses
+        // in [MapToApi] and its route. Qencode model types get their own OpenAPI schema ids.
+        builder.AddBackOfficeOpenApiDocument(QencodeApiConstants.ApiName, document => document
+            .WithTitle(QencodeApiConstants.ApiTitle)
+            .ConfigureOpenApiOptions(options =>
+            {
+                // Types of other namespaces keep the id Umbraco's default gives them.
+                Func<JsonTypeInfo, string?> fallback = options.CreateSchemaReferenceId;
+                options.CreateSchemaReferenceId = typeInfo => QencodeSchemaIdHandler.CanHandle(typeInfo.Type)
+                    ? UmbracoSchemaIdGenerator.Generate(typeInfo.Type)
+                    : fallback(typeInfo);
+                options.AddDocumentTransformer((openApiDocument, _, _) =>
+                {
+                    openApiDocument.Info.Version = "1.0";
+                    return Task.CompletedTask;
+                });
+            }));
     }
 }
 
-public class QencodeSchemaIdHandler : SchemaIdHandler
+public static class QencodeSchemaIdHandler
 {
     /// <summary>
     /// Only types whose namespace starts with "Bellenor.Umbraco.Qencode" are handled, by ordinal
     /// comparison; a null namespace is never handled.
     /// </summary>
-    public override bool CanHandle(Type type)
+    public static bool CanHandle(Type type)
     {
         return type.Namespace?.StartsWith("Bellenor.Umbraco.Qencode", StringComparison.Ordinal) ?? false;
-    }
-}
-
-public class QencodeSwaggerGenOptions : IConfigureOptions<SwaggerGenOptions>
-{
-    public void Configure(SwaggerGenOptions options)
-    {
-        // The document name must match QencodeApiConstants.ApiName, which the controller also uses
-        // in [MapToApi] and its route.
-        options.SwaggerDoc(
-            QencodeApiConstants.ApiName,
-            new OpenApiInfo
-            {
-                Title = QencodeApiConstants.ApiTitle,
-                Version = "1.0",
-            });
     }
 }

@@ -1,4 +1,5 @@
 using Umbraco.Cms.Core.Models;
+using Bellenor.Umbraco.Qencode.Core.Services;
 
 namespace Bellenor.Umbraco.Qencode.Core.Migrations;
 

@@ -11,12 +11,12 @@ public interface IQencodeApiClient
     /// <summary>
     /// Exchanges the configured API key for an access token.
     /// </summary>
-    Task<string> GetAccessTokenAsync(CancellationToken cancellationToken = default);
+    Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Creates a task using the access token.
     /// </summary>
-    Task<QencodeCreateTaskResponse> CreateTaskAsync(
+    Task<QencodeCreateTaskResponse?> CreateTaskAsync(
         string accessToken,
         CancellationToken cancellationToken = default);
 
@@ -31,7 +31,7 @@ public interface IQencodeApiClient
     /// <summary>
     /// Reads task status.
     /// </summary>
-    Task<QencodeTaskStatus> GetStatusAsync(
+    Task<QencodeTaskStatus?> GetStatusAsync(
         string taskToken,
         CancellationToken cancellationToken = default);
 }

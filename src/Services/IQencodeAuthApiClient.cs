@@ -8,5 +8,5 @@ public interface IQencodeAuthApiClient
     /// <summary>
     /// Exchanges the configured API key for an access token.
     /// </summary>
-    Task<string> GetAccessTokenAsync(CancellationToken cancellationToken = default);
+    Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken = default);
 }

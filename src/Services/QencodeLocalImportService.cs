@@ -12,6 +12,7 @@ using Umbraco.Cms.Core.Strings;
 using Umbraco.Extensions;
 using Bellenor.Umbraco.Qencode.Core.Configuration;
 using Bellenor.Umbraco.Qencode.Core.Models;
+using File = System.IO.File;
 
 namespace Bellenor.Umbraco.Qencode.Core.Services;
 

@@ -5,6 +5,7 @@ using Umbraco.Cms.Core.PropertyEditors;
 using Umbraco.Cms.Core.Services;
 using Umbraco.Cms.Core.Strings;
 using Umbraco.Extensions;
+using Bellenor.Umbraco.Qencode.Core.Migrations;
 
 namespace Bellenor.Umbraco.Qencode.Core.Services;
 

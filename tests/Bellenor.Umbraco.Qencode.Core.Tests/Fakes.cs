@@ -7,18 +7,17 @@ using Umbraco.Cms.Core.Models.PublishedContent;
 using Umbraco.Cms.Web.Common.DependencyInjection;
 using Bellenor.Umbraco.Qencode.Core.Configuration;
 
+// The example site and the published-content fakes share Umbraco's static service provider.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Bellenor.Umbraco.Qencode.Core.Tests;
 
 /// <summary>Fakes of Umbraco's interfaces, backed by plain dictionaries.</summary>
 internal static class Fakes
 {
-    static Fakes()
-    {
-        // Umbraco's IPublishedContent.Value extensions resolve their fallback service statically.
-        StaticServiceProvider.Instance = new ServiceCollection()
-            .AddSingleton<IPublishedValueFallback, NoopPublishedValueFallback>()
-            .BuildServiceProvider();
-    }
+    private static readonly IServiceProvider FallbackServices = new ServiceCollection()
+        .AddSingleton<IPublishedValueFallback, NoopPublishedValueFallback>()
+        .BuildServiceProvider();
 
     public static IOptions<QencodeSettings> Settings(Action<QencodeSettings>? configure = null)
     {
@@ -44,7 +43,9 @@ internal static class Fakes
     /// <summary>Published content of <paramref name="contentTypeAlias"/> holding <paramref name="values"/>.</summary>
     public static IPublishedContent Published(Dictionary<string, object?> values, string contentTypeAlias = "umbracoMediaVideo")
     {
-        _ = StaticServiceProvider.Instance;
+        // Umbraco's IPublishedContent.Value extensions resolve their fallback service statically,
+        // and a booted example site replaces it.
+        StaticServiceProvider.Instance = FallbackServices;
         var content = Substitute.For<IPublishedContent>();
         content.ContentType.Alias.Returns(contentTypeAlias);
         content.GetProperty(default!).ReturnsForAnyArgs(ci =>

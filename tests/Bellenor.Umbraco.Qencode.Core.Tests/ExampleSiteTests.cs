@@ -71,6 +71,18 @@ public class ExampleSiteTests(ExampleSite site) : IClassFixture<ExampleSite>
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/api/qencode/callback/999999?secret=wrong", form)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/api/qencode/callback/999999?secret=example-callback-secret", form)).StatusCode);
 
+        // Qencode's form fields reach the callback: an "error" event marks the video failed.
+        var mediaService = services.GetRequiredService<IMediaService>();
+        IMedia video = mediaService.CreateMedia("Callback target", -1, "umbracoMediaVideo");
+        video.SetValue("qencodeTaskToken", "task-9");
+        mediaService.Save(video);
+        var error = new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["event"] = "error", ["task_token"] = "task-9", ["error_code"] = "1", ["error_message"] = "Source unreachable",
+        });
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"/api/qencode/callback/{video.Id}?secret=example-callback-secret", error)).StatusCode);
+        Assert.Equal("Source unreachable (code 1)", mediaService.GetById(video.Id)!.GetValue<string>("qencodeErrorMessage"));
+
         using JsonDocument document = JsonDocument.Parse(await client.GetStringAsync("/umbraco/openapi/qencode.json"));
         Assert.Equal("Bellenor Qencode API", document.RootElement.GetProperty("info").GetProperty("title").GetString());
         var paths = document.RootElement.GetProperty("paths").EnumerateObject().Select(p => p.Name).ToList();

@@ -22,7 +22,8 @@ public sealed record QencodePropertySpec(
     /// <summary>
     /// Built-in types resolved statically; VideoManager resolves to the plugin's own
     /// data type by its editor UI alias. Null when the type can't be found.
-    /// "Poster" reuses Umbraco's own Image Cropper editor, resolved by editor alias.
+    /// "Poster" is the plugin's "Qencode Poster" image cropper, singled out by name among the
+    /// Umbraco.ImageCropper data types, as the migrations do.
     /// </summary>
     public async Task<IDataType?> ResolveDataTypeAsync(IDataTypeService dataTypeService)
         => DataType switch
@@ -34,7 +35,7 @@ public sealed record QencodePropertySpec(
             QencodeDataTypeRef.VideoManager => (await dataTypeService.GetByEditorUiAlias(
                 "Bellenor.Qencode.VideoManager")).FirstOrDefault(),
             QencodeDataTypeRef.Poster => (await dataTypeService.GetByEditorAliasAsync(
-                Constants.PropertyEditors.Aliases.ImageCropper)).FirstOrDefault(),
+                Constants.PropertyEditors.Aliases.ImageCropper)).FirstOrDefault(dt => dt.Name == "Qencode Poster"),
             _ => null,
         };
 }

@@ -526,7 +526,8 @@ public sealed class QencodeTranscodingService : IQencodeTranscodingService
     }
 
     /// <summary>
-    /// Replaces the domain in the URL with the configured private CDN domain if set.
+    /// Replaces the host in the URL with the configured private CDN domain if set, keeping the
+    /// URL's scheme, path and query.
     /// </summary>
     private string ApplyPrivateCdnDomain(string url)
     {
@@ -537,7 +538,7 @@ public sealed class QencodeTranscodingService : IQencodeTranscodingService
 
         if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
         {
-            return _settings.PrivateCdnDomain.TrimEnd('/') + uri.PathAndQuery;
+            return $"{uri.Scheme}://{_settings.PrivateCdnDomain.TrimEnd('/')}{uri.PathAndQuery}";
         }
 
         // Relative or malformed URLs are returned unchanged rather than rewritten.

@@ -174,7 +174,10 @@ public class QencodeVideoMediaTypeReconciler : IQencodeVideoMediaTypeReconciler
 
             mediaType.AddPropertyType(propertyType, spec.GroupAlias, spec.GroupName);
             repairs.Add($"added property '{spec.Alias}' to '{spec.GroupAlias}'");
-            return;
+
+            // The checks below run on the new property too: AddPropertyType puts it last in its
+            // group, and its sort order is set here rather than on the next start.
+            actual = propertyType;
         }
 
         if (spec.Key is { } expectedKey && actual.Key != expectedKey)

@@ -94,7 +94,7 @@ public class TranscodingServiceTests
     {
         Reports(Completed);
 
-        var status = await Service(s => s.PrivateCdnDomain = "https://media.site.test").GetStatusAsync(_media);
+        var status = await Service(s => s.PrivateCdnDomain = "media.site.test").GetStatusAsync(_media);
 
         Assert.Equal("completed", status.Status);
         Assert.Equal("https://media.site.test/1080.mp4", _values["qencodePrimaryUrl"]);

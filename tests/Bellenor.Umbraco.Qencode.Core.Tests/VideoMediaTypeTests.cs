@@ -24,6 +24,7 @@ public class VideoMediaTypeTests
         {
             var dataType = Substitute.For<IDataType>();
             dataType.Id.Returns(id);
+            dataType.HasIdentity.Returns(true);
             dataType.Name.Returns(name);
             dataType.EditorAlias.Returns(editorAlias);
             dataType.EditorUiAlias.Returns(uiAlias);
@@ -97,7 +98,12 @@ public class VideoMediaTypeTests
         _video.PropertyTypes.Single(p => p.Alias == "videoName").Key = Guid.NewGuid();
         _video.MovePropertyType("qencodeStatus", "video");
         _video.RemovePropertyType("captionsFile");
+        _video.RemovePropertyType("qencodePoster");
         _video.AllowedContentTypes = [];
+        IDataType poster = (await _dataTypes.GetByEditorAliasAsync("Umbraco.ImageCropper")).Single();
+        IDataType coreCropper = Substitute.For<IDataType>();
+        coreCropper.Name.Returns("Image Cropper");
+        _dataTypes.GetByEditorAliasAsync("Umbraco.ImageCropper").Returns([coreCropper, poster]);
 
         var repairs = (await Reconcile()).Repairs;
 
@@ -105,6 +111,7 @@ public class VideoMediaTypeTests
         Assert.Contains(repairs, r => r.StartsWith("pinned key of property 'videoName'"));
         Assert.Contains("moved property 'qencodeStatus' from 'video' to 'qencode'", repairs);
         Assert.Contains("added property 'captionsFile' to 'video/seo'", repairs);
+        Assert.Equal(poster.Id, _video.PropertyTypes.Single(p => p.Alias == "qencodePoster").DataTypeId);
         Assert.Contains("allowed media type 'File' as a child of Video", repairs);
         Assert.False((await Reconcile()).WasRepaired);
     }

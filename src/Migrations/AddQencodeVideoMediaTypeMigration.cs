@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Services;
+using Umbraco.Cms.Core.Services.OperationStatus;
 using Umbraco.Cms.Core.Strings;
 using Umbraco.Cms.Infrastructure.Migrations;
 
@@ -165,13 +166,14 @@ public class AddQencodeVideoMediaTypeMigration : AsyncMigrationBase
 
         // Create and update are kept apart because the key set on a new type is only taken when
         // the type is created.
-        if (isNew)
+        Attempt<ContentTypeOperationStatus> saved = isNew
+            ? await _mediaTypeService.CreateAsync(mediaType, Constants.Security.SuperUserKey)
+            : await _mediaTypeService.UpdateAsync(mediaType, Constants.Security.SuperUserKey);
+
+        // A rejected save fails the plan at this step, so it runs again on the next start.
+        if (!saved.Success)
         {
-            await _mediaTypeService.CreateAsync(mediaType, Constants.Security.SuperUserKey);
-        }
-        else
-        {
-            await _mediaTypeService.UpdateAsync(mediaType, Constants.Security.SuperUserKey);
+            throw new InvalidOperationException($"Could not save media type '{mediaType.Alias}': {saved.Result}");
         }
 
         _logger.LogInformation("Ensured Qencode properties on media type '{Alias}' (newly created: {IsNew})", mediaType.Alias, isNew);

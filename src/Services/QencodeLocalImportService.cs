@@ -192,10 +192,10 @@ public sealed class QencodeLocalImportService : IQencodeLocalImportService
                 created.Count,
                 media.Id);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
-            // Cancellation is let through without this handler, so a cancelled run keeps the
-            // "importing" claim.
+            // Cancellation lands here too (a download timeout or the host stopping), so a
+            // cancelled run gives up its "importing" claim as well.
             _logger.LogError(
                 ex,
                 "Local import failed for media {MediaId}; it will be retried",
@@ -281,9 +281,9 @@ public sealed class QencodeLocalImportService : IQencodeLocalImportService
     }
 
     /// <summary>
-    /// Sets qencodeCdnUrls, and sets the primary and subtitles URLs only when there is a value, so
-    /// a run without a video keeps the old primary URL. If several subtitle outputs exist, the last
-    /// one wins.
+    /// Sets qencodeCdnUrls and the primary and subtitles URLs. A run without a video or subtitles
+    /// clears that URL, because the previous generation it pointed at is recycled. If several
+    /// subtitle outputs exist, the last one wins.
     /// </summary>
     private void ApplyImportedUrls(IMedia media, IReadOnlyList<(QencodeLocalOutput Output, IMedia Child)> created)
     {
@@ -329,15 +329,8 @@ public sealed class QencodeLocalImportService : IQencodeLocalImportService
         string? primaryUrl = ordered.FirstOrDefault(
             e => string.Equals(e.Kind, "video", StringComparison.OrdinalIgnoreCase))?.Url;
 
-        if (!string.IsNullOrEmpty(primaryUrl))
-        {
-            media.SetValue("qencodePrimaryUrl", primaryUrl);
-        }
-
-        if (!string.IsNullOrEmpty(subtitlesUrl))
-        {
-            media.SetValue("qencodeSubtitlesUrl", subtitlesUrl);
-        }
+        media.SetValue("qencodePrimaryUrl", primaryUrl);
+        media.SetValue("qencodeSubtitlesUrl", subtitlesUrl);
     }
 
     private async Task<IMedia?> ImportOutputAsync(

@@ -73,7 +73,9 @@ public class QencodeVideoMediaTypeReconciler : IQencodeVideoMediaTypeReconciler
         if (repairs.Count == 0)
             return QencodeReconcileResult.AlreadyCorrect();
 
-        await _mediaTypeService.UpdateAsync(mediaType, Constants.Security.SuperUserKey);
+        var saved = await _mediaTypeService.UpdateAsync(mediaType, Constants.Security.SuperUserKey);
+        if (!saved.Success)
+            throw new InvalidOperationException($"Could not save the Video media type: {saved.Result}");
 
         // LogWarning, not Information: under normal operation the reconciler is
         // idempotent, so a repair firing on a fresh boot is a deviation worth seeing.

@@ -1,5 +1,6 @@
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Services;
+using Umbraco.Cms.Core.Strings;
 using Bellenor.Umbraco.Qencode.Core.Models;
 using Bellenor.Umbraco.Qencode.Core.Services;
 
@@ -31,7 +32,7 @@ public class LocalImportServiceTests
             MediaKeys = [_previous.Key],
             Outputs = [new() { Url = "https://cdn.test/720.mp4", Kind = "video" }],
         }.Serialize();
-        return new QencodeLocalImportService(_mediaService, Substitute.For<IMediaTypeService>(), _transcoding, null!, null!, null!, null!,
+        return new QencodeLocalImportService(_mediaService, Substitute.For<IMediaTypeService>(), _transcoding, null!, null!, Substitute.For<IShortStringHelper>(), null!,
             _downloads, Fakes.Settings(s => s.LocalImportMaxAttempts = 2), Fakes.Log<QencodeLocalImportService>()).ImportAsync(_video.Key);
     }
 
@@ -46,6 +47,19 @@ public class LocalImportServiceTests
         await Import("pending", attempts: 0, firstSeen: DateTime.UtcNow.AddHours(-21));
         _transcoding.Received(1).MarkFailed(_video, "local_import_failed", Arg.Is<string>(m => m.Contains("expired")));
         _downloads.DidNotReceiveWithAnyArgs().CreateClient(default!);
+    }
+
+    [Fact]
+    public async Task Import_ADownloadTimeoutLeavesTheVideoPendingForTheNextRun()
+    {
+        // What HttpClient throws when its Timeout elapses.
+        _downloads.CreateClient(QencodeLocalImportService.DownloadHttpClientName).Returns(new HttpClient(
+            new RecordingHandler(_ => throw new TaskCanceledException("timed out", new TimeoutException()))));
+
+        await Import("pending");
+
+        QencodeLocalRenditionState state = QencodeLocalRenditionState.TryParse((string?)_values["qencodeLocalRenditions"])!;
+        Assert.Equal(("pending", 1), (state.State, state.Attempts));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Configuration.Models;
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Services;
+using Umbraco.Cms.Core.Services.OperationStatus;
 using Umbraco.Cms.Core.Strings;
 using Umbraco.Cms.Infrastructure.Migrations;
 using Bellenor.Umbraco.Qencode.Core.Migrations;
@@ -44,6 +45,7 @@ public class VideoMediaTypeTests
             _video.AddPropertyType(new PropertyType(Strings, textstring, alias) { Name = alias }, "video", "Video");
         }
 
+        _mediaTypes.UpdateAsync(default!, default).ReturnsForAnyArgs(Attempt.Succeed(ContentTypeOperationStatus.Success));
         _mediaTypes.Get(Arg.Any<string>()).Returns(ci => ci.Arg<string>() switch
         {
             "umbracoMediaVideo" => _video,

@@ -37,7 +37,7 @@ public class QencodeComposer : IComposer
         builder.Services.AddRecurringBackgroundJob<QencodeLocalImportSweepJob>();
         // Named rendition HttpClient with a per-client timeout: a fat render can
         // be multi-GB and HttpClient's 100s default would spuriously abort it.
-        builder.Services.AddHttpClient("QencodeDownload", (services, client) =>
+        builder.Services.AddHttpClient(QencodeLocalImportService.DownloadHttpClientName, (services, client) =>
         {
             var downloadSettings = services.GetRequiredService<IOptions<QencodeSettings>>().Value;
             // A timeout of zero or less would be invalid for HttpClient, so it falls back to 10

@@ -15,8 +15,8 @@ namespace Bellenor.Umbraco.Qencode.Core.Controllers;
 /// Routes are served under the versioned management root, e.g. <c>/umbraco/management/api/v1/bellenor/qencode/...</c>.
 /// </summary>
 [ApiVersion("1.0")]
-[VersionedApiBackOfficeRoute("bellenor/qencode")]
-[MapToApi("qencode")]
+[VersionedApiBackOfficeRoute($"bellenor/{QencodeApiConstants.ApiName}")]
+[MapToApi(QencodeApiConstants.ApiName)]
 public class QencodeMediaTypeController : ManagementApiControllerBase
 {
     private readonly IMediaTypeService _mediaTypeService;

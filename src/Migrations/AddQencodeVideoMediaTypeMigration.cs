@@ -101,9 +101,9 @@ public class AddQencodeVideoMediaTypeMigration : AsyncMigrationBase
 
         if (mediaType is null)
         {
-            // The parent id -1 puts the type at the root. The fixed key is set here only, because
-            // an existing type keeps its own key.
-            mediaType = new MediaType(_shortStringHelper, -1){
+            // The fixed key is set here only, because an existing type keeps its own key.
+            mediaType = new MediaType(_shortStringHelper, Constants.System.Root)
+            {
                 Key = SeededVideoMediaTypeKey,
                 Alias = "umbracoMediaVideo",
                 Name = "Video",

@@ -103,9 +103,9 @@ public sealed class QencodeQueryBuilder : IQencodeQueryBuilder
             {
                 // The filename suffixes match the user tags, so each thumbnail file can be matched
                 // to its size.
-                SeedCoLocatedDestination(thumb1x1, format, sourceUrl, "-bellenor-thumb-1x1", thumbExtension);
-                SeedCoLocatedDestination(thumb4x3, format, sourceUrl, "-bellenor-thumb-4x3", thumbExtension);
-                SeedCoLocatedDestination(thumb16x9, format, sourceUrl, "-bellenor-thumb-16x9", thumbExtension);
+                SeedCoLocatedDestination(thumb1x1, format, sourceUrl, "-" + ThumbTag1x1, thumbExtension);
+                SeedCoLocatedDestination(thumb4x3, format, sourceUrl, "-" + ThumbTag4x3, thumbExtension);
+                SeedCoLocatedDestination(thumb16x9, format, sourceUrl, "-" + ThumbTag16x9, thumbExtension);
             }
 
             format.Add(thumb1x1);

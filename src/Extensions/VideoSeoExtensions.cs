@@ -40,7 +40,7 @@ public static class VideoSeoExtensions
             return null;
         }
 
-        var video = new VideoObjectJsonLd
+        return new VideoObjectJsonLd
         {
             Name = media.Value<string>("videoName"),
             Description = media.Value<string>("videoDescription"),
@@ -49,8 +49,6 @@ public static class VideoSeoExtensions
             Duration = GetIso8601Duration(media),
             ContentUrl = Absolutise(media.Value<string>("qencodePrimaryUrl"), baseUri),
         };
-
-        return video;
     }
 
     /// <summary>
@@ -249,7 +247,6 @@ public static class VideoSeoExtensions
             List<string> posterUrls = PosterCropAliases
                 .Select(cropAlias => media.GetCropUrl(PosterPropertyAlias, cropAlias, UrlMode.Absolute))
                 .Where(url => !string.IsNullOrEmpty(url))
-                .Select(url => url)
                 .ToList();
 
             if (posterUrls.Count > 0)

@@ -1,3 +1,4 @@
+using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Models;
 using Bellenor.Umbraco.Qencode.Core.Services;
 
@@ -39,10 +40,10 @@ public static class QencodeVideoMediaTypeSchema
     /// </summary>
     private static QencodePropertySpec[] BuildProperties() =>
     [
-        new(global::Umbraco.Cms.Core.Constants.Conventions.Media.File, "Video", null, VideoTabAlias, VideoTabName,
+        new(Constants.Conventions.Media.File, "Video", null, VideoTabAlias, VideoTabName,
             QencodeDataTypeRef.None, CreateIfMissing: false),
-        new(global::Umbraco.Cms.Core.Constants.Conventions.Media.Extension, "File extension", null, VideoTabAlias, VideoTabName, QencodeDataTypeRef.None, CreateIfMissing: false),
-        new(global::Umbraco.Cms.Core.Constants.Conventions.Media.Bytes, "File size", null, VideoTabAlias, VideoTabName, QencodeDataTypeRef.None, CreateIfMissing: false),
+        new(Constants.Conventions.Media.Extension, "File extension", null, VideoTabAlias, VideoTabName, QencodeDataTypeRef.None, CreateIfMissing: false),
+        new(Constants.Conventions.Media.Bytes, "File size", null, VideoTabAlias, VideoTabName, QencodeDataTypeRef.None, CreateIfMissing: false),
 
         new("qencodePoster", "Qencode thumbnail", PropertyKey("qencodePoster"), VideoTabAlias, VideoTabName, QencodeDataTypeRef.Poster,
             "Optional. When set, this image is used as the poster and auto thumbnail generation is skipped.",

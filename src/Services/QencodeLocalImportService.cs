@@ -114,7 +114,7 @@ public sealed class QencodeLocalImportService : IQencodeLocalImportService
             // Recycles the children that earlier runs created and recorded, including any from a
             // partly finished run, so an abandoned video keeps no half set.
             RecycleRenditions(state.MediaKeys, media.Id);
-            media.SetValue("qencodeLocalRenditions", (string?)null);
+            media.SetValue("qencodeLocalRenditions", null);
             _transcodingService.MarkFailed(media, "local_import_failed", unrecoverableReason);
             return;
         }
@@ -162,7 +162,7 @@ public sealed class QencodeLocalImportService : IQencodeLocalImportService
                 // leftovers alike, because no new file replaces them.
                 RecycleRenditions(supersededRenditions, media.Id);
 
-                media.SetValue("qencodeLocalRenditions", (string?)null);
+                media.SetValue("qencodeLocalRenditions", null);
                 _transcodingService.MarkFailed(
                     media,
                     "local_import_failed",
@@ -360,9 +360,9 @@ public sealed class QencodeLocalImportService : IQencodeLocalImportService
             // and becomes Image media.
             string mediaTypeAlias = output.Kind switch
             {
-                "video" => global::Umbraco.Cms.Core.Constants.Conventions.MediaTypes.File,
-                "subtitles" => global::Umbraco.Cms.Core.Constants.Conventions.MediaTypes.File,
-                _ => global::Umbraco.Cms.Core.Constants.Conventions.MediaTypes.Image,
+                "video" => Constants.Conventions.MediaTypes.File,
+                "subtitles" => Constants.Conventions.MediaTypes.File,
+                _ => Constants.Conventions.MediaTypes.Image,
             };
 
             IMedia child = _mediaService.CreateMedia(

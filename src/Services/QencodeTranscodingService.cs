@@ -386,7 +386,7 @@ public sealed class QencodeTranscodingService : IQencodeTranscodingService
                     Width = i.Meta?.Width ?? 0,
                     Height = i.Meta?.Height ?? 0,
                     Url = i.Url,
-                    Kind = string.IsNullOrEmpty(i.UserTag) ? "thumbnail" : i.UserTag!
+                    Kind = string.IsNullOrEmpty(i.UserTag) ? "thumbnail" : i.UserTag
                 }))
             .ToList();
 
@@ -394,7 +394,7 @@ public sealed class QencodeTranscodingService : IQencodeTranscodingService
         if (!string.IsNullOrEmpty(subs))
         {
             // The subtitle output has no width or height, so those stay at their defaults.
-            outputs.Add(new QencodeLocalOutput { Url = subs!, Kind = "subtitles" });
+            outputs.Add(new QencodeLocalOutput { Url = subs, Kind = "subtitles" });
         }
 
         var state = new QencodeLocalRenditionState
@@ -440,7 +440,7 @@ public sealed class QencodeTranscodingService : IQencodeTranscodingService
                 Width = i.Meta?.Width ?? 0,
                 Height = i.Meta?.Height ?? 0,
                 Url = ApplyPrivateCdnDomain(i.Url!),
-                Kind = string.IsNullOrEmpty(i.UserTag) ? "thumbnail" : i.UserTag!
+                Kind = string.IsNullOrEmpty(i.UserTag) ? "thumbnail" : i.UserTag
             })
             .ToList();
 
@@ -477,7 +477,7 @@ public sealed class QencodeTranscodingService : IQencodeTranscodingService
         var subUrl = GetGeneratedSubtitlesUrl(status);
         if (!string.IsNullOrEmpty(subUrl))
         {
-            var resolved = ApplyPrivateCdnDomain(subUrl!);
+            var resolved = ApplyPrivateCdnDomain(subUrl);
             media.SetValue("qencodeSubtitlesUrl", resolved);
             _logger.LogInformation(
                 "Captured Qencode subtitles URL for media {MediaId}: {SubtitlesUrl}",
@@ -588,7 +588,7 @@ public sealed class QencodeTranscodingService : IQencodeTranscodingService
             return null;
         }
 
-        return string.Join('/', ancestorNames!);
+        return string.Join('/', ancestorNames);
     }
 
     /// <summary>

@@ -50,15 +50,14 @@ public class AlignQencodeMediaTypeKeysMigration : AsyncMigrationBase
 
         var realigned = 0;
 
-        realigned += AlignGroup(mediaType,AddQencodeVideoMediaTypeMigration.VideoQencodeGroupAlias,AddQencodeVideoMediaTypeMigration.VideoQencodeGroupName,AddQencodeVideoMediaTypeMigration.VideoQencodeGroupKey);
-        realigned += AlignGroup(mediaType,AddQencodeVideoMediaTypeMigration.SeoGroupAlias,AddQencodeVideoMediaTypeMigration.SeoGroupName,AddQencodeVideoMediaTypeMigration.SeoGroupKey);
-        realigned += AlignGroup(mediaType,AddQencodeVideoMediaTypeMigration.QencodeTabAlias,AddQencodeVideoMediaTypeMigration.QencodeTabName,AddQencodeVideoMediaTypeMigration.QencodeTabKey);
+        realigned += AlignGroup(mediaType, AddQencodeVideoMediaTypeMigration.VideoQencodeGroupAlias, AddQencodeVideoMediaTypeMigration.VideoQencodeGroupName, AddQencodeVideoMediaTypeMigration.VideoQencodeGroupKey);
+        realigned += AlignGroup(mediaType, AddQencodeVideoMediaTypeMigration.SeoGroupAlias, AddQencodeVideoMediaTypeMigration.SeoGroupName, AddQencodeVideoMediaTypeMigration.SeoGroupKey);
+        realigned += AlignGroup(mediaType, AddQencodeVideoMediaTypeMigration.QencodeTabAlias, AddQencodeVideoMediaTypeMigration.QencodeTabName, AddQencodeVideoMediaTypeMigration.QencodeTabKey);
         // umbracoFile is not in this map, so its key is never changed here.
-        foreach((string alias, Guid canonicalKey) in AddQencodeVideoMediaTypeMigration.PropertyKeysByAlias)
+        foreach ((string alias, Guid canonicalKey) in AddQencodeVideoMediaTypeMigration.PropertyKeysByAlias)
         {
-            realigned +=AlignProperty(mediaType,alias,canonicalKey);
+            realigned += AlignProperty(mediaType, alias, canonicalKey);
         }
-
 
         if (realigned == 0)
         {
@@ -111,7 +110,7 @@ public class AlignQencodeMediaTypeKeysMigration : AsyncMigrationBase
         return 1;
     }
 
-    private int AlignProperty(IMediaType mediaType, string alias,  Guid canonicalKey)
+    private int AlignProperty(IMediaType mediaType, string alias, Guid canonicalKey)
     {
         IPropertyType? propertyType = mediaType.PropertyTypes.FirstOrDefault(pt => pt.Alias == alias);
         if (propertyType is null)
